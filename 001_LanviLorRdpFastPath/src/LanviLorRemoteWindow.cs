@@ -123,6 +123,7 @@ namespace LanviLor.RdpFastPath
             _fileTransferCommand = fileTransferCommand;
             _logDir = logDir;
             _previewMode = record != null && record.PreviewMode;
+            RemoteDesktopPixelSize = record == null ? Size.Empty : new Size(record.DesktopWidth, record.DesktopHeight);
             Text = RemoteUiText.Title(record);
             Icon = JallaZoResources.LoadJallaZoIcon();
             // These are assigned before any hook is installed, so install always receives the same

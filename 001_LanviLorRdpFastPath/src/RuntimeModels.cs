@@ -439,7 +439,7 @@ namespace LanviLor.RdpFastPath
                     Close();
                     return;
                 }
-                IntPtr viewer = FindViewerWindowHandle();
+                IntPtr viewer = FindViewerWindowHandle(_record);
                 if (viewer == IntPtr.Zero)
                 {
                     SetCompanionStatus("Connecting", Color.FromArgb(3, 105, 161), Color.FromArgb(224, 242, 254), "Connecting to the remote screen");
@@ -563,9 +563,9 @@ namespace LanviLor.RdpFastPath
         /// contains test. If nothing matches, the process main window is used, and a failure there
         /// returns IntPtr.Zero.
         /// </summary>
-        private IntPtr FindViewerWindowHandle()
+        internal static IntPtr FindViewerWindowHandle(LaunchRecord record)
         {
-            string expected = _record.WindowTitle ?? string.Empty;
+            string expected = record.WindowTitle ?? string.Empty;
             IntPtr fallback = IntPtr.Zero;
             try
             {
@@ -574,7 +574,7 @@ namespace LanviLor.RdpFastPath
                     if (!NativeMethods.IsWindowVisible(hwnd)) return true;
                     uint pid;
                     NativeMethods.GetWindowThreadProcessId(hwnd, out pid);
-                    if ((int)pid != _record.Pid) return true;
+                    if ((int)pid != record.Pid) return true;
                     string title = NativeMethods.GetWindowText(hwnd);
                     if (string.IsNullOrWhiteSpace(title)) return true;
                     if (fallback == IntPtr.Zero) fallback = hwnd;
@@ -595,8 +595,8 @@ namespace LanviLor.RdpFastPath
             if (fallback != IntPtr.Zero) return fallback;
             try
             {
-                _record.Process.Refresh();
-                return _record.Process.MainWindowHandle;
+                record.Process.Refresh();
+                return record.Process.MainWindowHandle;
             }
             catch { return IntPtr.Zero; }
         }
