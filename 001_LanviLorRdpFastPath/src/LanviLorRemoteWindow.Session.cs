@@ -14,15 +14,7 @@ namespace LanviLor.RdpFastPath
     /// </summary>
     internal sealed partial class LanviLorRemoteWindow
     {
-        private const int GWL_STYLE = -16;
         private const int WS_CHILD = 0x40000000;
-        private const int WS_CAPTION = 0x00C00000;
-        private const int WS_THICKFRAME = 0x00040000;
-        private const uint SWP_NOSIZE = 0x0001;
-        private const uint SWP_NOMOVE = 0x0002;
-        private const uint SWP_NOZORDER = 0x0004;
-        private const uint SWP_NOACTIVATE = 0x0010;
-        private const uint SWP_FRAMECHANGED = 0x0020;
         private const int WM_NCLBUTTONDOWN = 0x00A1;
         private const int HTCAPTION = 2;
         private const int WH_KEYBOARD_LL = 13;
@@ -348,7 +340,7 @@ namespace LanviLor.RdpFastPath
                 return;
             }
             _lastRequestedViewerBounds = bounds;
-            bool ok = NativeMethods.SetWindowPos(_viewerHwnd, IntPtr.Zero, bounds.X, bounds.Y, bounds.Width, bounds.Height, SWP_NOZORDER | SWP_NOACTIVATE);
+            bool ok = NativeMethods.SetWindowPos(_viewerHwnd, IntPtr.Zero, bounds.X, bounds.Y, bounds.Width, bounds.Height, LanviLorCompanionToolbar.SWP_NOZORDER | LanviLorCompanionToolbar.SWP_NOACTIVATE);
             if (ok)
             {
                 _lastGoodViewerBounds = bounds;
@@ -386,9 +378,10 @@ namespace LanviLor.RdpFastPath
 
         private static void StripViewerCaption(IntPtr hwnd)
         {
-            int style = NativeMethods.GetWindowLong(hwnd, GWL_STYLE);
-            NativeMethods.SetWindowLong(hwnd, GWL_STYLE, (style & ~(WS_CAPTION | WS_THICKFRAME)) | WS_CHILD);
-            NativeMethods.SetWindowPos(hwnd, IntPtr.Zero, 0, 0, 0, 0, SWP_NOMOVE | SWP_NOSIZE | SWP_NOZORDER | SWP_NOACTIVATE | SWP_FRAMECHANGED);
+            int style = NativeMethods.GetWindowLong(hwnd, LanviLorCompanionToolbar.GWL_STYLE);
+            style &= ~(LanviLorCompanionToolbar.WS_CAPTION | LanviLorCompanionToolbar.WS_THICKFRAME);
+            NativeMethods.SetWindowLong(hwnd, LanviLorCompanionToolbar.GWL_STYLE, style | WS_CHILD);
+            NativeMethods.SetWindowPos(hwnd, IntPtr.Zero, 0, 0, 0, 0, LanviLorCompanionToolbar.SWP_NOMOVE | LanviLorCompanionToolbar.SWP_NOSIZE | LanviLorCompanionToolbar.SWP_NOZORDER | LanviLorCompanionToolbar.SWP_NOACTIVATE | LanviLorCompanionToolbar.SWP_FRAMECHANGED);
         }
 
         private void FocusViewerForMouse(string reason)

@@ -238,14 +238,14 @@ namespace LanviLor.RdpFastPath
 
     sealed class LanviLorCompanionToolbar : Form
     {
-        private const int GWL_STYLE = -16;
-        private const int WS_CAPTION = 0x00C00000;
-        private const int WS_THICKFRAME = 0x00040000;
-        private const uint SWP_NOSIZE = 0x0001;
-        private const uint SWP_NOMOVE = 0x0002;
-        private const uint SWP_NOZORDER = 0x0004;
-        private const uint SWP_NOACTIVATE = 0x0010;
-        private const uint SWP_FRAMECHANGED = 0x0020;
+        internal const int GWL_STYLE = -16;
+        internal const int WS_CAPTION = 0x00C00000;
+        internal const int WS_THICKFRAME = 0x00040000;
+        internal const uint SWP_NOSIZE = 0x0001;
+        internal const uint SWP_NOMOVE = 0x0002;
+        internal const uint SWP_NOZORDER = 0x0004;
+        internal const uint SWP_NOACTIVATE = 0x0010;
+        internal const uint SWP_FRAMECHANGED = 0x0020;
 
         private readonly LaunchRecord _record;
         private readonly string _fileTransferCommand;
