@@ -40,7 +40,7 @@ namespace LanviLor.RdpFastPath.Tests
         }
 
         [Fact]
-        public void StandardInputSplitsIntoRequestAndSecretAndTheLogHoldsNeither()
+        public async Task StandardInputSplitsIntoRequestAndSecretAndTheLogHoldsNeither()
         {
             string pipeName = "lanvilor-test-" + System.Guid.NewGuid().ToString("N");
             Task<string[]> server = Task.Run(() =>
@@ -58,7 +58,7 @@ namespace LanviLor.RdpFastPath.Tests
             string stdout, stderr;
             int exit = Processes.RunEngineCtl("--pipe " + pipeName, "{\"passwordPipe\":true,\"hostPort\":\"request-text\"}\nsecret-text\n", _programData, out stdout, out stderr);
             Assert.Equal(0, exit);
-            Assert.Equal(new[] { "{\"passwordPipe\":true,\"hostPort\":\"request-text\"}", "secret-text" }, server.Result);
+            Assert.Equal(new[] { "{\"passwordPipe\":true,\"hostPort\":\"request-text\"}", "secret-text" }, await server);
             string log = Processes.LogText(_programData, "enginectl-events-");
             Assert.Contains("\"requestLength\":47,\"hasPipeSecret\":true,\"requestUsesPipeSecret\":true", log);
             Assert.DoesNotContain("request-text", log);
