@@ -370,14 +370,10 @@ namespace LanviLor.RdpFastPath
             {
                 return;
             }
+            EndViewer(record);
             string exitCode = null;
             try
             {
-                if (!record.Process.HasExited)
-                {
-                    record.Process.Kill();
-                    record.Process.WaitForExit(5000);
-                }
                 exitCode = record.Process.ExitCode.ToString();
             }
             catch
@@ -414,6 +410,21 @@ namespace LanviLor.RdpFastPath
                 { "firstFrameMs", closed.FirstFrameMs },
                 { "exitCode", closed.ExitCode }
             });
+        }
+
+        private static void EndViewer(LaunchRecord record)
+        {
+            try
+            {
+                if (!record.Process.HasExited)
+                {
+                    record.Process.Kill();
+                    record.Process.WaitForExit(5000);
+                }
+            }
+            catch
+            {
+            }
         }
 
         /// <summary>
@@ -552,17 +563,7 @@ namespace LanviLor.RdpFastPath
                     { "reason", reason },
                     { "routeType", record.RouteType }
                 });
-                try
-                {
-                    if (!record.Process.HasExited)
-                    {
-                        record.Process.Kill();
-                        record.Process.WaitForExit(5000);
-                    }
-                }
-                catch
-                {
-                }
+                EndViewer(record);
                 record.ConnectedMs = null;
                 record.FirstFrameMs = null;
                 record.StartedAtUtc = DateTime.UtcNow;
