@@ -341,10 +341,6 @@ namespace LanviLor.RdpFastPath
             }
             _lastRequestedViewerBounds = bounds;
             bool ok = NativeMethods.SetWindowPos(_viewerHwnd, IntPtr.Zero, bounds.X, bounds.Y, bounds.Width, bounds.Height, LanviLorCompanionToolbar.SWP_NOZORDER | LanviLorCompanionToolbar.SWP_NOACTIVATE);
-            if (ok)
-            {
-                _lastGoodViewerBounds = bounds;
-            }
             if ((DateTime.UtcNow - _lastViewerResizeTelemetryUtc).TotalMilliseconds >= 1000)
             {
                 _lastViewerResizeTelemetryUtc = DateTime.UtcNow;
@@ -593,7 +589,6 @@ namespace LanviLor.RdpFastPath
                     _lastMouseFocusUtc = now;
                     FocusViewerForMouse("mouse_hook");
                 }
-                _lastMouseHookActivityUtc = now;
             }
             return NativeMethods.CallNextHookEx(_mouseHookHandle, nCode, wParam, lParam);
         }
@@ -857,7 +852,6 @@ namespace LanviLor.RdpFastPath
                         if (lastScreenUtc > _lastInputForwardUtc)
                         {
                             _lastInputLatencyMs = (long)(lastScreenUtc - _lastInputForwardUtc).TotalMilliseconds;
-                            _lastInputLatencySampleUtc = DateTime.UtcNow;
                             _inputLatencyPending = false;
                         }
                     }
@@ -890,7 +884,6 @@ namespace LanviLor.RdpFastPath
             }
             if (force || status != _lastQualityStatus)
             {
-                _lastQualityTelemetryUtc = DateTime.UtcNow;
                 Program.WriteEvent(_logDir, "wrapper_quality", new Dictionary<string, object>
                 {
                     { "requestId", _record == null ? null : _record.RequestId },
@@ -903,7 +896,6 @@ namespace LanviLor.RdpFastPath
                 });
             }
             _lastQualityStatus = status;
-            _lastQualityDetail = detail;
             return snapshot;
         }
     }
