@@ -34,7 +34,7 @@ namespace LanviLor.RdpFastPath
         private static void Main(string[] args)
         {
             string pipeName = GetArg(args, "--pipe", DefaultPipeName);
-            ViewerPath = GetArg(args, "--viewer", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "lanvilor-rdp-viewer.exe"));
+            ViewerPath = Path.GetFullPath(GetArg(args, "--viewer", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "lanvilor-rdp-viewer.exe")));
             FileTransferCommand = GetArg(args, "--file-transfer-command", null);
             LogDir = GetArg(args, "--log-dir", DefaultLogDir());
             Application.EnableVisualStyles();
