@@ -30,7 +30,21 @@ namespace LanviLor.RdpFastPath
 
             if (string.IsNullOrWhiteSpace(request) && !string.IsNullOrWhiteSpace(requestFile))
             {
-                request = File.ReadAllText(requestFile, Encoding.UTF8);
+                try
+                {
+                    request = File.ReadAllText(requestFile, Encoding.UTF8);
+                }
+                catch (Exception ex)
+                {
+                    // A missing, locked or unreadable file ends as any other failure: logged, exit code 1.
+                    WriteEvent(pipeName, "request_file_read_failed", new System.Collections.Generic.Dictionary<string, object>
+                    {
+                        { "type", ex.GetType().Name },
+                        { "message", ex.Message }
+                    });
+                    Console.Error.WriteLine(ex.GetType().Name + ": " + ex.Message);
+                    return 1;
+                }
                 WriteEvent(pipeName, "request_file_read", new System.Collections.Generic.Dictionary<string, object>
                 {
                     { "requestLength", request.Length }

@@ -37,6 +37,11 @@ namespace LanviLor.RdpFastPath.Tests
             Assert.Equal(1, exit);
             Assert.False(File.Exists(file));
             Assert.Contains("\"event\":\"request_file_deleted\"", Processes.LogText(_programData, "enginectl-events-"));
+
+            exit = Processes.RunEngineCtl("--pipe lanvilor-test-none --timeout-ms 300 --request-file " + file, string.Empty, _programData, out stdout, out stderr);
+            Assert.Equal(1, exit);
+            Assert.Contains("FileNotFoundException", stderr);
+            Assert.Contains("\"event\":\"request_file_read_failed\"", Processes.LogText(_programData, "enginectl-events-"));
         }
 
         [Fact]
