@@ -276,9 +276,6 @@ namespace LanviLor.RdpFastPath
             _qualityLabel.AccessibleName = "Network quality";
             _qualityLabel.AccessibleDescription = "Checking remote screen quality";
             _toolTip.SetToolTip(_qualityLabel, "Checking remote screen quality");
-            // Setting Visible again after the initializer is redundant with it. The quality pill
-            // stays out of the toolbar layout until something makes it visible.
-            _qualityLabel.Visible = false;
             _minimizeWindowButton = CreateWindowButton("-", 34, JallaZoIconKind.Minimize);
             _minimizeWindowButton.AccessibleName = "Minimize remote window";
             _minimizeWindowButton.AccessibleDescription = "Minimize the remote desktop window";
@@ -300,9 +297,7 @@ namespace LanviLor.RdpFastPath
             _closeWindowButton = CreateWindowButton("×", 34, JallaZoIconKind.Close);
             _closeWindowButton.AccessibleName = "Close remote window";
             _closeWindowButton.AccessibleDescription = "Close the remote desktop window";
-            // The name is reused only as the number 28 in the red color's green and blue channels,
-            // which gives RGB(185, 28, 28).
-            _closeWindowButton.ForeColor = Color.FromArgb(185, JallaZoRemoteToolbarButtonHeight, JallaZoRemoteToolbarButtonHeight);
+            _closeWindowButton.ForeColor = Color.FromArgb(185, 28, 28);
             _toolTip.SetToolTip(_closeWindowButton, "Close remote window");
             _closeWindowButton.Click += delegate { Close(); };
             _toolbar.Controls.Add(_logoMark);
