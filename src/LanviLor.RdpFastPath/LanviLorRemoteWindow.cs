@@ -245,8 +245,8 @@ namespace LanviLor.RdpFastPath
             {
                 Text = "Connecting",
                 TextAlign = ContentAlignment.MiddleCenter,
-                ForeColor = Color.FromArgb(3, 105, 161),
-                BackColor = Color.FromArgb(224, 242, 254),
+                ForeColor = ProgressFore,
+                BackColor = ProgressBack,
                 BorderColor = Color.FromArgb(186, 230, 253),
                 Font = new Font("Segoe UI", 7.75F, FontStyle.Bold),
                 AutoEllipsis = true,
@@ -262,8 +262,8 @@ namespace LanviLor.RdpFastPath
             {
                 Text = "Checking",
                 TextAlign = ContentAlignment.MiddleCenter,
-                ForeColor = Color.FromArgb(3, 105, 161),
-                BackColor = Color.FromArgb(224, 242, 254),
+                ForeColor = ProgressFore,
+                BackColor = ProgressBack,
                 BorderColor = Color.FromArgb(186, 230, 253),
                 Font = new Font("Segoe UI", 7.75F, FontStyle.Bold),
                 AutoEllipsis = true,
@@ -382,8 +382,8 @@ namespace LanviLor.RdpFastPath
                 {
                     SetRemoteStatus(
                         "Disconnecting",
-                        Color.FromArgb(180, 83, 9),
-                        Color.FromArgb(254, 243, 199),
+                        WarningFore,
+                        WarningBack,
                         "Closing the remote screen");
                     Program.CloseLaunchFromUi(_record, _logDir, "wrapper_window_close");
                 }
@@ -426,8 +426,8 @@ namespace LanviLor.RdpFastPath
                 {
                     SetRemoteStatus(
                         "Connected",
-                        Color.FromArgb(4, 120, 87),
-                        Color.FromArgb(220, 252, 231),
+                        ConnectedFore,
+                        ConnectedBack,
                         "The remote screen is ready");
                     UpdateConnectionQuality(false);
                     _hostPanel.Invalidate();
