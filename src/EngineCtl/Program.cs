@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.IO.Pipes;
 using System.Text;
@@ -37,7 +38,7 @@ namespace LanviLor.RdpFastPath
                 catch (Exception ex)
                 {
                     // A missing, locked or unreadable file ends as any other failure: logged, exit code 1.
-                    WriteEvent(pipeName, "request_file_read_failed", new System.Collections.Generic.Dictionary<string, object>
+                    WriteEvent(pipeName, "request_file_read_failed", new Dictionary<string, object>
                     {
                         { "type", ex.GetType().Name },
                         { "message", ex.Message }
@@ -45,7 +46,7 @@ namespace LanviLor.RdpFastPath
                     Console.Error.WriteLine(ex.GetType().Name + ": " + ex.Message);
                     return 1;
                 }
-                WriteEvent(pipeName, "request_file_read", new System.Collections.Generic.Dictionary<string, object>
+                WriteEvent(pipeName, "request_file_read", new Dictionary<string, object>
                 {
                     { "requestLength", request.Length }
                 });
@@ -81,7 +82,7 @@ namespace LanviLor.RdpFastPath
             // whitespace-only input as no secret.
             pipeSecret = string.IsNullOrWhiteSpace(pipeSecret) ? null : pipeSecret.Trim();
             bool requestUsesPipeSecret = RequestUsesPipeSecret(request);
-            WriteEvent(pipeName, "request_ready", new System.Collections.Generic.Dictionary<string, object>
+            WriteEvent(pipeName, "request_ready", new Dictionary<string, object>
             {
                 { "requestLength", request.Length },
                 { "hasPipeSecret", !string.IsNullOrWhiteSpace(pipeSecret) },
@@ -119,7 +120,7 @@ namespace LanviLor.RdpFastPath
                         // answer before this side waits in ReadLine.
                         writer.AutoFlush = true;
                         writer.WriteLine(request);
-                        WriteEvent(pipeName, "request_written", new System.Collections.Generic.Dictionary<string, object>
+                        WriteEvent(pipeName, "request_written", new Dictionary<string, object>
                         {
                             { "requestLength", request.Length }
                         });
@@ -130,7 +131,7 @@ namespace LanviLor.RdpFastPath
                         if (requestUsesPipeSecret || !string.IsNullOrWhiteSpace(pipeSecret))
                         {
                             writer.WriteLine(pipeSecret ?? string.Empty);
-                            WriteEvent(pipeName, "pipe_secret_written", new System.Collections.Generic.Dictionary<string, object>
+                            WriteEvent(pipeName, "pipe_secret_written", new Dictionary<string, object>
                             {
                                 { "hasPipeSecret", !string.IsNullOrWhiteSpace(pipeSecret) }
                             });
@@ -144,7 +145,7 @@ namespace LanviLor.RdpFastPath
                         // Only one reply line is read; a pipe closed without a reply gives an
                         // empty string and therefore exit code 2.
                         string response = reader.ReadLine() ?? string.Empty;
-                        WriteEvent(pipeName, "response_read", new System.Collections.Generic.Dictionary<string, object>
+                        WriteEvent(pipeName, "response_read", new Dictionary<string, object>
                         {
                             { "responseLength", response.Length }
                         });
@@ -155,7 +156,7 @@ namespace LanviLor.RdpFastPath
             }
             catch (TimeoutException ex)
             {
-                WriteEvent(pipeName, "pipe_timeout", new System.Collections.Generic.Dictionary<string, object>
+                WriteEvent(pipeName, "pipe_timeout", new Dictionary<string, object>
                 {
                     { "message", ex.Message }
                 });
@@ -164,7 +165,7 @@ namespace LanviLor.RdpFastPath
             }
             catch (Exception ex)
             {
-                WriteEvent(pipeName, "exception", new System.Collections.Generic.Dictionary<string, object>
+                WriteEvent(pipeName, "exception", new Dictionary<string, object>
                 {
                     { "type", ex.GetType().Name },
                     { "message", ex.Message }
@@ -189,7 +190,7 @@ namespace LanviLor.RdpFastPath
             try
             {
                 JavaScriptSerializer serializer = new JavaScriptSerializer();
-                var parsed = serializer.DeserializeObject(response) as System.Collections.Generic.Dictionary<string, object>;
+                var parsed = serializer.DeserializeObject(response) as Dictionary<string, object>;
                 if (parsed == null || !parsed.ContainsKey("ok"))
                 {
                     return false;
@@ -227,7 +228,7 @@ namespace LanviLor.RdpFastPath
             }
             catch (Exception ex)
             {
-                WriteEvent(pipeName, "request_file_delete_failed", new System.Collections.Generic.Dictionary<string, object>
+                WriteEvent(pipeName, "request_file_delete_failed", new Dictionary<string, object>
                 {
                     { "type", ex.GetType().Name },
                     { "message", ex.Message }
@@ -272,7 +273,7 @@ namespace LanviLor.RdpFastPath
         private static void WriteEvent(
             string pipeName,
             string eventName,
-            System.Collections.Generic.Dictionary<string, object> fields)
+            Dictionary<string, object> fields)
         {
             try
             {
@@ -285,7 +286,7 @@ namespace LanviLor.RdpFastPath
                 string logDirectory = Path.Combine(programData, "LanviLor", "rdp-fastpath", "logs");
                 Directory.CreateDirectory(logDirectory);
 
-                var payload = new System.Collections.Generic.Dictionary<string, object>
+                var payload = new Dictionary<string, object>
                 {
                     { "ts", DateTime.UtcNow.ToString("o") },
                     { "event", eventName },
