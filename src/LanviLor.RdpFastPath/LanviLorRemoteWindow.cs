@@ -444,8 +444,8 @@ namespace LanviLor.RdpFastPath
         /// <summary>
         /// Fits the remote screen aspect into the working area of the monitor under the cursor. The
         /// usable area is capped at 1800 x 880, minus margins, and never drops below MinimumSize.
-        /// Example: a 1920x1080 remote on a 1920x1080 working area gives 1800 and 790 viewer
-        /// height, scale min(0.9375, 0.7315) = 0.7315, client 1404 x (790 + 40).
+        /// Example: a 1920x1080 remote on a 1920x1080 working area gives 1800 and 840 viewer
+        /// height, scale min(0.9375, 0.7778) = 0.7778, client 1493 x (840 + 40).
         /// </summary>
         private Size DefaultClientSize(int toolbarHeight)
         {

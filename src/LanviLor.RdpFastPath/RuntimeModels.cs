@@ -644,7 +644,7 @@ namespace LanviLor.RdpFastPath
         /// <summary>
         /// Places the file button, status and close controls in a row. The file button's left edge
         /// is the client width minus a 318 px reserve and a 12 px gap, clamped to 392..700. At 1040
-        /// wide this gives 710, capped to 700, so status sits at 786 and close at 864. At 820 wide
+        /// wide this gives 710, capped to 700, so status sits at 786 and close at 944. At 820 wide
         /// it gives 490. The title width is fileLeft - 72, with a floor of 260.
         /// </summary>
         private void LayoutControls()
